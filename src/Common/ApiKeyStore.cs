@@ -477,7 +477,7 @@ namespace LantaNex.Common
                 System.Security.Cryptography.DataProtectionScope.CurrentUser);
         }
 
-        private static string PathFor(string file)
+        internal static string PathFor(string file)
         {
             string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorrefenAgency");
             // Creates the folder on every path lookup, so reads and writes never fail on a missing
