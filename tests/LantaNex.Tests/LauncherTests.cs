@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using LantaNex.Common;
 using SmartpointStandIn;
 using Travelport.Smartpoint.Helpers.Core;
@@ -33,11 +34,11 @@ namespace LantaNex.Tests
         }
 
         [Fact]
-        public void Refresh_ShowsAndCachesOrgMenuAndSavesKeyWithOrg()
+        public async Task Refresh_ShowsAndCachesOrgMenuAndSavesKeyWithOrg()
         {
             Keyring().Set(Pcc, "lrf-demo-key", 0, "");
 
-            ShellHelper.RefreshInBackground().Wait();
+            await ShellHelper.RefreshInBackground();
 
             Assert.Equal(DemoMenu, MenuText());
             ShellHelper.ShowCachedMenu();
@@ -59,12 +60,12 @@ namespace LantaNex.Tests
         }
 
         [Fact]
-        public void Refresh_RecoversFromRefusedKeyAndToken_AndKeepsCacheWhenApiDown()
+        public async Task Refresh_RecoversFromRefusedKeyAndToken_AndKeepsCacheWhenApiDown()
         {
             // A refused key is dropped and the next candidate used.
             Keyring().Set(Pcc, "wrong-key", 0, "");
             Keyring().Set("OTHER", "lrf-north-key", 8, "Lorrefen North");
-            ShellHelper.RefreshInBackground().Wait();
+            await ShellHelper.RefreshInBackground();
             Assert.Equal("North desk:Sign-on status;Enter API key...", MenuText());
             Assert.Equal("lrf-north-key", Keyring().Get(Pcc).ApiKey);
             Assert.DoesNotContain("wrong-key", Keyring().CandidateKeys());
@@ -74,7 +75,7 @@ namespace LantaNex.Tests
             session.Token = "stale";
             session.HttpClient = new ApiHttpClient(ShellHelper.ApiUrl, "stale");
             session.LauncherActions.Clear();
-            ShellHelper.RefreshInBackground().Wait();
+            await ShellHelper.RefreshInBackground();
             Assert.NotEqual("stale", session.Token);
             Assert.Single(session.LauncherActions);
 
@@ -82,7 +83,7 @@ namespace LantaNex.Tests
             ShellHelper.Sessions.Clear();
             Api.Stop();
             ShellHelper.ShowCachedMenu();
-            ShellHelper.RefreshInBackground().Wait();
+            await ShellHelper.RefreshInBackground();
             Assert.Equal("North desk:Sign-on status;Enter API key...", MenuText());
             Assert.Contains("ShellHelper.Refresh failed, cached menu kept", Log());
         }
@@ -97,14 +98,14 @@ namespace LantaNex.Tests
         }
 
         [Fact]
-        public void EnterApiKey_BeforePccKnown_BindsToPccAtFirstRefresh()
+        public async Task EnterApiKey_BeforePccKnown_BindsToPccAtFirstRefresh()
         {
             CoreHelper.Instance.CurrentPcc = null;
             Assert.True(ShellHelper.EnterApiKey("lrf-demo-key"));
             Assert.Equal("lrf-demo-key", Keyring().Get(ApiKeyStore.UnboundPcc).ApiKey);
 
             CoreHelper.Instance.CurrentPcc = Pcc;
-            ShellHelper.RefreshInBackground().Wait();
+            await ShellHelper.RefreshInBackground();
 
             Assert.Equal("lrf-demo-key", Keyring().Get(Pcc).ApiKey);
             Assert.Null(Keyring().Get(ApiKeyStore.UnboundPcc));
