@@ -113,8 +113,8 @@ namespace LantaNex.Common
                 return WithLock(() =>
                 {
                     Sync();
-                    // keyring or the legacy fallback key
-                    return VisibleByPcc().Count > 0 || !string.IsNullOrEmpty(legacyKey);
+                    // keyring or the legacy fallback key, unless it was purged
+                    return VisibleByPcc().Count > 0 || (!string.IsNullOrEmpty(legacyKey) && !rejected.Contains(legacyKey));
                 });
             }
         }
@@ -362,6 +362,9 @@ namespace LantaNex.Common
 
         private void Save()
         {
+            // A keyring whose read failed (logged by Load) is kept, not overwritten with the
+            // few entries in memory; the next Sync reads it again.
+            if (!loaded) return;
             JObject wrapper = new JObject();
             foreach (KeyValuePair<string, ApiKeyEntry> kv in entries)
             {

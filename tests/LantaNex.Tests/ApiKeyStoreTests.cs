@@ -61,6 +61,17 @@ namespace LantaNex.Tests
         }
 
         [Fact]
+        public void SetWhileTheKeyringCannotBeRead_KeepsItsOtherKeys()
+        {
+            Keyring().Set("P1", "k1", 0, "");
+            // A reader that shares the file with no one makes the keyring's read fail for a while.
+            using (File.Open(ApiKeyStore.PathFor("api_keys.dat"), FileMode.Open, FileAccess.Read, FileShare.None))
+                Keyring().Set("P2", "k2", 0, "");
+
+            Assert.Equal("k1", Keyring().Get("P1").ApiKey);
+        }
+
+        [Fact]
         public void RemoveDropsOnePcc_ClearDropsAllAndTheLegacyFile()
         {
             WriteProtected("api_key.dat", "legacy-key");
