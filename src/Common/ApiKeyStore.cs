@@ -113,8 +113,8 @@ namespace LantaNex.Common
                 return WithLock(() =>
                 {
                     Sync();
-                    // keyring or the legacy fallback key, unless it was purged
-                    return VisibleByPcc().Count > 0 || (!string.IsNullOrEmpty(legacyKey) && !rejected.Contains(legacyKey));
+                    // keyring or the legacy fallback key
+                    return VisibleByPcc().Count > 0 || !string.IsNullOrEmpty(legacyKey);
                 });
             }
         }
@@ -287,8 +287,8 @@ namespace LantaNex.Common
                 if (File.Exists(path))
                 {
                     legacyKey = Encoding.UTF8.GetString(Unprotect(File.ReadAllBytes(path))).Trim();
-                    // A whitespace-only file counts as no legacy key.
-                    if (legacyKey.Length == 0) legacyKey = null;
+                    // A whitespace-only file, or a key that RemoveKey purged, counts as no legacy key.
+                    if (legacyKey.Length == 0 || rejected.Contains(legacyKey)) legacyKey = null;
                 }
             }
             catch (Exception ex)
